@@ -13,7 +13,7 @@ namespace RestaurantOrderClient
         public override void Initialize()
         {
             // 使用 Fluent 主题（XAML）
-            Styles.Add(new FluentTheme(new Uri("resm:Avalonia.Themes.Fluent.FluentTheme.xaml?assembly=Avalonia.Themes.Fluent")));
+            Styles.Add(new FluentTheme());
 
             // 设置全局默认字体（微软雅黑），并应用于常见控件
             var yahei = new FontFamily("Microsoft YaHei");

@@ -67,9 +67,9 @@ namespace RestaurantOrderClient
                     .WithAutomaticReconnect()
                     .Build();
 
-                _hub.On("ReceiveOrderUpdate", new Action(() =>
+                _hub.On("ReceiveOrderUpdate", new Action<object>(_ =>
                 {
-                    // Push notifications carry no data and only trigger a full refetch on the UI
+                    // The pushed order is ignored; the push only triggers a full refetch on the UI
                     // thread.
                     Dispatcher.UIThread.Post(async () => await RefreshAsync());
                 }));

@@ -33,7 +33,7 @@ namespace RestaurantOrderClient
             // not retitle this window.
             Title = new RestaurantOrderServer.Services.StoreSettingsService().Get().StoreName + " · 点餐系统";
             Width = 380;
-            Height = 420;
+            Height = 540;
 
             var panel = new StackPanel { Margin = new Thickness(24), Spacing = 14 };
 
@@ -54,6 +54,8 @@ namespace RestaurantOrderClient
             var settingsBtn = new Button { Content = "打印机设置", HorizontalAlignment = HorizontalAlignment.Stretch, Height = 40 };
             var storeSettingsBtn = new Button { Content = "店铺设置", HorizontalAlignment = HorizontalAlignment.Stretch, Height = 40 };
             var reservationBtn = new Button { Content = "公网预定设置", HorizontalAlignment = HorizontalAlignment.Stretch, Height = 40 };
+            var kanbanBtn = new Button { Content = "厨房看板", HorizontalAlignment = HorizontalAlignment.Stretch, Height = 40 };
+            var reportBtn = new Button { Content = "日报表", HorizontalAlignment = HorizontalAlignment.Stretch, Height = 40 };
             var infoText = new TextBlock { Text = "提示：启动服务端后，安卓 App 与浏览器 http://127.0.0.1:5000 均可点餐下单。", Foreground = Brushes.Gray, FontSize = 12, TextWrapping = TextWrapping.Wrap };
 
             _toggleBtn.Click += async (_, _) => await ToggleServerAsync();
@@ -62,6 +64,8 @@ namespace RestaurantOrderClient
             settingsBtn.Click += (_, _) => new SettingsWindow().Show();
             storeSettingsBtn.Click += (_, _) => new StoreSettingsWindow().Show();
             reservationBtn.Click += (_, _) => new ReservationSettingsWindow().Show();
+            kanbanBtn.Click += (_, _) => new KanbanWindow().Show();
+            reportBtn.Click += (_, _) => new ReportWindow().Show();
 
             panel.Children.Add(_statusText);
             panel.Children.Add(_toggleBtn);
@@ -69,6 +73,8 @@ namespace RestaurantOrderClient
             panel.Children.Add(settingsBtn);
             panel.Children.Add(storeSettingsBtn);
             panel.Children.Add(reservationBtn);
+            panel.Children.Add(kanbanBtn);
+            panel.Children.Add(reportBtn);
             panel.Children.Add(infoText);
 
             Content = panel;

@@ -46,7 +46,7 @@ namespace RestaurantOrderClient
 
             root.Children.Add(new TextBlock { Text = "打印机类型：", Margin = new Avalonia.Thickness(0, 4, 0, 0) });
             _typeBox = new ComboBox { Width = 500, Height = 36 };
-            _typeBox.Items = new List<string> { "本地打印机（连接在本机 Windows 打印队列，含已添加的网打）", "网络打印机（按 IP 直连，无需安装驱动）" };
+            _typeBox.ItemsSource = new List<string> { "本地打印机（连接在本机 Windows 打印队列，含已添加的网打）", "网络打印机（按 IP 直连，无需安装驱动）" };
             _typeBox.SelectionChanged += (_, _) => ApplyTypeVisibility();
             root.Children.Add(_typeBox);
 
@@ -150,7 +150,7 @@ namespace RestaurantOrderClient
             // printer.
             if (!string.IsNullOrWhiteSpace(current) && !list.Contains(current))
                 list.Insert(0, current);
-            _printerBox.Items = list;
+            _printerBox.ItemsSource = list;
             // A non-empty saved name always wins over the first installed printer. The first entry
             // is only chosen when nothing was saved.
             if (!string.IsNullOrWhiteSpace(current))
@@ -186,7 +186,7 @@ namespace RestaurantOrderClient
                 // Task.Run keeps the UI thread free during the scan. Execution resumes on the UI
                 // context, so the list and status can be updated directly afterward.
                 var found = await Task.Run(() => NetworkPrinterHelper.ScanLanAsync(port, 350));
-                _scanResults.Items = found;
+                _scanResults.ItemsSource = found;
                 if (found.Count == 0)
                 {
                     _statusText.Text = "未扫描到开放该端口的设备。请确认打印机已开机联网，或直接在上方手动填写 IP。";

@@ -370,3 +370,11 @@ public class CachedReservation
     public DateTime CreatedAt { get; set; }
     public List<CachedItem> Items { get; set; } = new();
 }
+
+public class CachedItem
+{
+    public string DishName { get; set; } = "";
+    public int Quantity { get; set; }
+    public decimal UnitPrice { get; set; }
+    public decimal Subtotal { get; set; }
+}
