@@ -12,6 +12,7 @@ using RestaurantOrderServer.Data;
 using RestaurantOrderServer.Hubs;
 using RestaurantOrderServer.Services;
 using Serilog;
+using Serilog.Events;
 
 namespace RestaurantOrderClient
 {
@@ -37,6 +38,7 @@ namespace RestaurantOrderClient
                 ApplicationName = typeof(EmbeddedServer).Assembly.GetName().Name
             });
             builder.Logging.AddSerilog(new LoggerConfiguration()
+                .MinimumLevel.Override("Microsoft", LogEventLevel.Warning)
                 .WriteTo.File(Path.Combine(baseDir, "Logs", "server-.log"), rollingInterval: RollingInterval.Day)
                 .CreateLogger(), dispose: true);
 

@@ -40,9 +40,9 @@ namespace RestaurantOrderClient
             root.Children.Add(scroller);
             Content = root;
 
-            // The start sequence runs from the window's visual-tree attachment, so the first load
-            // happens once the window is shown.
-            AttachedToVisualTree += async (_, _) => await StartAsync();
+            // The start sequence runs when the window opens (a window itself never raises
+            // AttachedToVisualTree), so the first load happens once the window is shown.
+            Opened += async (_, _) => await StartAsync();
             Closed += (_, _) => _hub?.StopAsync();
         }
 

@@ -45,8 +45,8 @@ namespace RestaurantOrderClient
             root.Children.Add(scroll);
             Content = root;
 
-            // Loads on every attach to the visual tree, so reattaching also reloads.
-            AttachedToVisualTree += async (_, _) => await RefreshAsync();
+            // Loads when the window opens; a window itself never raises AttachedToVisualTree.
+            Opened += async (_, _) => await RefreshAsync();
             Closed += (_, _) => { };
         }
 
