@@ -48,7 +48,9 @@ namespace RestaurantOrderClient
         /// Downloads the package to a temporary file, reporting text and percent, then starts it as
         /// the installer and shuts the program down. Returns false on any failure.
         /// </summary>
-        public static async Task<bool> DownloadAndApplyAsync(Version remote, IProgress<string> status, IProgress<int> percent)
+        public static Task<bool> DownloadAndApplyAsync(Version remote, IProgress<string> status, IProgress<int> percent)
+            // Off the UI thread, so the caller resumes only after the progress reports posted before it.
+            => Task.Run(async () =>
         {
             try
             {
@@ -80,6 +82,6 @@ namespace RestaurantOrderClient
             {
                 return false;
             }
-        }
+        });
     }
 }

@@ -77,7 +77,8 @@ public class CloudSyncTests
         // A later pull keeps the local Arrived.
         cloud.Reservations[vpsId].Status = 3;
         await Restart();
-        await Until(() => (Get("api/sync/reservations").Result).GetProperty("data")[0].GetProperty("status").GetInt32() == 3, "second pull");
+        await Until(() => Get("api/sync/reservations").Result.GetProperty("data").EnumerateArray()
+            .Any(r => r.GetProperty("status").GetInt32() == 3), "second pull");
         using (var db = Db()) Assert.Equal(ReservationStatus.Arrived, db.Reservations.Find(localId)!.Status);
 
         await app.StopAsync();
