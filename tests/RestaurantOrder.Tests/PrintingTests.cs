@@ -22,7 +22,7 @@ public class PrintingTests
     }
 
     [Fact]
-    public async Task Placing_and_appending_an_order_print_three_slips_each()
+    public async Task Placing_appending_and_paying_an_order_print_their_slips()
     {
         await StartAsync();
         var before = Printer.Texts().Count;
@@ -44,14 +44,24 @@ public class PrintingTests
         Assert.Contains("【后厨追加单】", slips[2]);
         Assert.All(slips, s => Assert.DoesNotContain("宫保鸡丁", s));
         Assert.Contains("合计：￥4.00", slips[0]);
+
+        var id = (await Get("api/orders")).EnumerateArray().Single().GetProperty("id").GetInt32();
+        await SetStatus(id, 2);
+        await SetStatus(id, 3);
+        var bill = (await NewSlips(before + 6, 1))[0];
+        Assert.Contains("【结账单】", bill);
+        Assert.Contains("合计：￥42.00", bill);
     }
 
     [Fact]
-    public async Task Auto_print_can_be_off_and_reprint_reports_a_missing_printer()
+    public async Task Auto_print_on_order_and_checkout_can_be_off_and_reprint_reports_a_missing_printer()
     {
-        await StartAsync(c => c["Printer"]["AutoPrintOnOrder"] = false);
+        await StartAsync(c => { c["Printer"]["AutoPrintOnOrder"] = false; c["Printer"]["AutoPrintOnCheckout"] = false; });
         var before = Printer.Texts().Count;
         var id = await Order(1, HttpStatusCode.Created, (1, 1, 38m));
+        var paid = await Order(2, HttpStatusCode.Created, (3, 1, 2m));
+        await SetStatus(paid, 2);
+        await SetStatus(paid, 3);
         await Send(HttpMethod.Post, $"api/orders/{id}/print", null, HttpStatusCode.OK);
         var slip = (await NewSlips(before, 1))[0];
         Assert.Contains("（补打）", slip);

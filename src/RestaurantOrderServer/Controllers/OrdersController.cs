@@ -253,6 +253,7 @@ namespace RestaurantOrderServer.Controllers
                 totalAmount = order.TotalAmount,
                 createdAt = order.CreatedAt.ToString("yyyy-MM-ddTHH:mm:ss")
             });
+            if (order.Status == OrderStatus.Paid) TryAutoPrintOnCheckout(order);
 
             var response = new OrderResponseDto
             {
@@ -262,6 +263,18 @@ namespace RestaurantOrderServer.Controllers
                 Status = (int)order.Status
             };
             return Ok(response);
+        }
+
+        // 按配置自动打印结账单：确认收款（清台）后触发。失败静默，不影响结账
+        private void TryAutoPrintOnCheckout(Order order)
+        {
+            try
+            {
+                var enabled = (_config["Printer:AutoPrintOnCheckout"] ?? "true").Trim();
+                if (!enabled.Equals("true", StringComparison.OrdinalIgnoreCase)) return;
+                _printer.PrintReceipt(ReceiptMapper.ToReceiptDto(order, null), "【结账单】", false, false);
+            }
+            catch { }
         }
 
         [HttpGet("{id:int}/receipt")]
