@@ -15,9 +15,7 @@ public class AppDbContext : DbContext
     public DbSet<Dish> Dishes => Set<Dish>();
     public DbSet<Table> Tables => Set<Table>();
     public DbSet<Order> Orders => Set<Order>();
-    public DbSet<OrderItem> OrderItems => Set<OrderItem>();
     public DbSet<Reservation> Reservations => Set<Reservation>();
-    public DbSet<ReservationItem> ReservationItems => Set<ReservationItem>();
 
     protected override void OnModelCreating(ModelBuilder b)
     {
