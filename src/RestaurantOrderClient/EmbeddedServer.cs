@@ -79,7 +79,9 @@ namespace RestaurantOrderClient
             var app = _app;
             if (app == null) return;
             _app = null;
-            await app.StopAsync();
+            // Off the caller's thread: SignalR waits synchronously for its connections to close, and
+            // the kitchen board's connection in this process closes on the UI thread.
+            await Task.Run(() => app.StopAsync());
             await app.DisposeAsync();
         }
     }

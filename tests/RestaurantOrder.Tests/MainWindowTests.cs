@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
+using Microsoft.AspNetCore.SignalR.Client;
 using RestaurantOrderClient;
 using static RestaurantOrder.Tests.Env;
 
@@ -17,9 +18,16 @@ public class MainWindowTests
         Click(w, "启动服务端");
         await Until(() => Shows(w, "服务端：运行中 (http://127.0.0.1:5000)"), "running", 20000);
         await Get("api/orders");
+        // A hub client, as the kitchen board connects, must not hold the stop.
+        await using var hub = new HubConnectionBuilder().WithUrl("http://127.0.0.1:5000/hubs/order").WithAutomaticReconnect().Build();
+        await hub.StartAsync();
         Click(w, "停止服务端");
-        await Until(() => Shows(w, "服务端：已停止"), "stopped");
+        await Until(() => Shows(w, "服务端：已停止"), "stopped", 5000);
         Assert.False(EmbeddedServer.IsRunning);
+        Click(w, "启动服务端");
+        await Until(() => Shows(w, "服务端：运行中 (http://127.0.0.1:5000)"), "running again", 20000);
+        Click(w, "停止服务端");
+        await Until(() => Shows(w, "服务端：已停止"), "stopped again");
         w.Close();
     }
 
