@@ -6,6 +6,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using RestaurantOrderClient.Services;
 using RestaurantOrderServer.Data;
@@ -48,6 +49,8 @@ namespace RestaurantOrderClient
             builder.Services.AddDbContext<AppDbContext>(o => o.UseSqlite(connection.ToString()));
             builder.Services.AddControllers().AddApplicationPart(typeof(EmbeddedServer).Assembly);
             builder.Services.AddSignalR();
+            // A hub client that reconnects while the host stops would hold the stop for the default 30 s.
+            builder.Services.Configure<HostOptions>(o => o.ShutdownTimeout = TimeSpan.FromSeconds(2));
             builder.Services.AddSingleton<StoreSettingsService>();
             builder.Services.AddSingleton<PrinterService>();
             builder.Services.AddScoped<IInventoryService, InventoryService>();
