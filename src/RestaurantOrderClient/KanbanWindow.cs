@@ -20,6 +20,7 @@ namespace RestaurantOrderClient
         private readonly StackPanel _list;
         private readonly TextBlock _statusText;
         private HubConnection? _hub;
+        private DispatcherTimer? _timer;
 
         public KanbanWindow()
         {
@@ -43,7 +44,8 @@ namespace RestaurantOrderClient
             // The start sequence runs when the window opens (a window itself never raises
             // AttachedToVisualTree), so the first load happens once the window is shown.
             Opened += async (_, _) => await StartAsync();
-            Closed += (_, _) => _hub?.StopAsync();
+            // Closing stops the polling timer and the hub, so a closed board fetches nothing more.
+            Closed += (_, _) => { _timer?.Stop(); _hub?.StopAsync(); };
         }
 
         private async Task StartAsync()
@@ -51,9 +53,9 @@ namespace RestaurantOrderClient
             await RefreshAsync();
 
             // 轮询兜底
-            var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
-            timer.Tick += async (_, _) => await RefreshAsync();
-            timer.Start();
+            _timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+            _timer.Tick += async (_, _) => await RefreshAsync();
+            _timer.Start();
 
             ConnectSignalR();
         }

@@ -145,6 +145,7 @@ namespace RestaurantOrderClient
         private void LoadPrinters(string current)
         {
             var list = RawPrinterHelper.GetInstalledPrinters();
+            var installed = list.Count;
             // A saved printer that Windows no longer lists is put at the top of the list. This
             // keeps it selectable and selected rather than silently replacing it with another
             // printer.
@@ -158,14 +159,14 @@ namespace RestaurantOrderClient
             else if (list.Count > 0)
                 _printerBox.SelectedIndex = 0;
 
-            if (list.Count == 0)
+            if (installed == 0)
             {
                 _statusText.Text = "未检测到本地打印机。若使用网络小票机，请在上方选「网络打印机」并填写 IP，或点「搜索局域网打印机」。";
                 _statusText.Foreground = Brushes.OrangeRed;
             }
             else
             {
-                _statusText.Text = $"检测到 {list.Count} 台本机打印机，选择一台后点「保存」。";
+                _statusText.Text = $"检测到 {installed} 台本机打印机，选择一台后点「保存」。";
                 _statusText.Foreground = Brushes.Gray;
             }
         }

@@ -1,8 +1,14 @@
 using System.Net;
 using System.Net.Http.Json;
 using Avalonia.Headless.XUnit;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Newtonsoft.Json.Linq;
 using RestaurantOrderClient;
+using RestaurantOrderClient.Services;
+using RestaurantOrderServer.Data;
 using RestaurantOrderServer.Models;
 using StoreStubs;
 using ZXing;
@@ -80,6 +86,17 @@ public class CloudSyncTests
         await Until(() => Get("api/sync/reservations").Result.GetProperty("data").EnumerateArray()
             .Any(r => r.GetProperty("status").GetInt32() == 3), "second pull");
         using (var db = Db()) Assert.Equal(ReservationStatus.Arrived, db.Reservations.Find(localId)!.Status);
+
+        // Pulls that overlap store each new booking once.
+        await EmbeddedServer.StopAsync();
+        var more = new { tableId = 1, customerName = "王五", phone = "1", reservationDate = "2030-06-02", reservationTime = "12:00", partySize = 2, items = new[] { new { dishName = "宫保鸡丁", quantity = 1 } } };
+        for (var i = 0; i < 20; i++) Assert.Equal(HttpStatusCode.Created, (await Http.PostAsJsonAsync(url + "/api/reservations", more)).StatusCode);
+        var services = new ServiceCollection().AddDbContext<AppDbContext>(o => o.UseSqlite("Data Source=" + Path.Combine(Dir, "restaurant.db"))).BuildServiceProvider();
+        var sync = new ReservationSyncService(new ConfigurationBuilder().AddJsonFile(ConfigPath).Build(),
+            services.GetRequiredService<IServiceScopeFactory>(), NullLogger<ReservationSyncService>.Instance);
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => sync.PullAsync()));
+        using (var db = Db()) Assert.Equal(21, db.Reservations.Count());
+        await EmbeddedServer.StartAsync();
 
         await app.StopAsync();
         await Send(HttpMethod.Post, $"api/sync/reservations/{vpsId}/status", new { status = 1 }, HttpStatusCode.BadGateway);

@@ -17,7 +17,8 @@ public class OrdersTests
         hub.On<JsonElement>("ReceiveOrderUpdate", _ => Interlocked.Increment(ref pushes));
         await hub.StartAsync();
 
-        var id = await Order(1, HttpStatusCode.Created, (1, 2, 38m), (4, 3, 8m));
+        // The price sent is not taken: 宫保鸡丁 costs 38.
+        var id = await Order(1, HttpStatusCode.Created, (1, 2, 1m), (4, 3, 8m));
         using (var db = Db())
         {
             Assert.Equal(TableStatus.Occupied, db.Tables.Find(1)!.Status);
@@ -42,7 +43,14 @@ public class OrdersTests
         await SetStatus(id, 3, HttpStatusCode.BadRequest);
         await SetStatus(id, 2);
         await SetStatus(id, 1, HttpStatusCode.BadRequest);
+        using (var db = Db()) Assert.Equal(TableStatus.Free, db.Tables.Find(2)!.Status);
+        // New guests at the table that the completed order freed get an order of their own, and
+        // paying the old order leaves them the table.
+        var next = await Order(2, HttpStatusCode.Created, (3, 1, 2m));
+        Assert.NotEqual(id, next);
         await SetStatus(id, 3);
+        using (var db = Db()) Assert.Equal(TableStatus.Occupied, db.Tables.Find(2)!.Status);
+        await SetStatus(next, 2);
         using (var db = Db()) Assert.Equal(TableStatus.Free, db.Tables.Find(2)!.Status);
 
         var receipt = await Get($"api/orders/{id}/receipt");
@@ -50,7 +58,7 @@ public class OrdersTests
         Assert.Equal("宫保鸡丁", receipt.GetProperty("items")[0].GetProperty("dishName").GetString());
         await Send(HttpMethod.Post, $"api/orders/{id}/void", new { items = new[] { new { orderItemId = 1, quantity = 1 } } }, HttpStatusCode.BadRequest);
         // A paid table takes a new order rather than an append.
-        Assert.NotEqual(id, await Order(2, HttpStatusCode.Created, (3, 1, 2m)));
+        Assert.DoesNotContain(await Order(2, HttpStatusCode.Created, (3, 1, 2m)), new[] { id, next });
     }
 
     [Fact]

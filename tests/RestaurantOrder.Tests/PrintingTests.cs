@@ -77,10 +77,11 @@ public class PrintingTests
     [Fact]
     public async Task Printer_settings_api_validates_keeps_other_sections_and_test_prints()
     {
-        await StartAsync();
+        // The file starts with no Printer section, which the getter's defaults allow; saving writes one.
+        await StartAsync(c => c.Remove("Printer"));
         var current = await Get("api/settings/printer");
-        Assert.Equal("Network", current.GetProperty("type").GetString());
-        Assert.Equal(Printer.Port, current.GetProperty("port").GetInt32());
+        Assert.Equal("Windows", current.GetProperty("type").GetString());
+        Assert.Equal(9100, current.GetProperty("port").GetInt32());
         await Send(HttpMethod.Put, "api/settings/printer", new { type = "Serial" }, HttpStatusCode.BadRequest);
         await Send(HttpMethod.Put, "api/settings/printer", new { type = "Network", ip = " " }, HttpStatusCode.BadRequest);
         await Send(HttpMethod.Put, "api/settings/printer", new { type = "Network", ip = "127.0.0.1", port = Printer.Port, autoPrintOnOrder = false }, HttpStatusCode.OK);
@@ -89,6 +90,7 @@ public class PrintingTests
         Assert.True((bool)cfg["Printer"]["AutoPrintOnCheckout"]!);
         Assert.Equal("http://0.0.0.0:5000", (string?)cfg["Urls"]);
         Assert.NotNull(cfg["Vps"]?["PollIntervalSeconds"]);
+        await Until(() => Get("api/settings/printer").Result.GetProperty("port").GetInt32() == Printer.Port, "saved settings read back");
 
         Assert.Equal(0, (await Get("api/settings/printers/windows")).GetArrayLength());
         var before = Printer.Texts().Count;

@@ -58,9 +58,24 @@ public class ReservationsTests
             Assert.Equal(TableStatus.Occupied, db.Tables.Find(2)!.Status);
             Assert.Equal(ReservationStatus.Arrived, db.Reservations.Find(id)!.Status);
         }
+        // A converted or completed booking makes no second order.
+        await Send(HttpMethod.Post, $"api/reservations/{id}/convert", null, HttpStatusCode.BadRequest);
+        await Send(HttpMethod.Put, $"api/reservations/{id}/status", new { status = 4 }, HttpStatusCode.OK);
+        await Send(HttpMethod.Post, $"api/reservations/{id}/convert", null, HttpStatusCode.BadRequest);
+        Assert.Equal(1, (await Get("api/orders")).GetArrayLength());
 
+        // Cancelling a booking leaves its table to the walk-in guests using it, or to another
+        // confirmed booking.
+        var cancelled = (await Create(4, "12:00", HttpStatusCode.Created)).GetProperty("id").GetInt32();
+        await Order(4, HttpStatusCode.Created, (3, 1, 2m));
+        await Send(HttpMethod.Put, $"api/reservations/{cancelled}/status", new { status = 3 }, HttpStatusCode.OK);
+        using (var db = Db()) Assert.Equal(TableStatus.Occupied, db.Tables.Find(4)!.Status);
+        var later = (await Create(3, "18:00", HttpStatusCode.Created)).GetProperty("id").GetInt32();
         var other = (await Create(3, "12:00", HttpStatusCode.Created)).GetProperty("id").GetInt32();
         await Send(HttpMethod.Put, $"api/reservations/{other}/status", new { status = 1 }, HttpStatusCode.OK);
+        await Send(HttpMethod.Put, $"api/reservations/{later}/status", new { status = 1 }, HttpStatusCode.OK);
+        await Send(HttpMethod.Put, $"api/reservations/{later}/status", new { status = 3 }, HttpStatusCode.OK);
+        using (var db = Db()) Assert.Equal(TableStatus.Reserved, db.Tables.Find(3)!.Status);
         await Send(HttpMethod.Delete, $"api/reservations/{other}", null, HttpStatusCode.OK);
         await Send(HttpMethod.Get, $"api/reservations/{other}", null, HttpStatusCode.NotFound);
         using (var db = Db()) Assert.Equal(TableStatus.Free, db.Tables.Find(3)!.Status);

@@ -57,6 +57,11 @@ public class StoreKanbanReportTests
         await Order(2, HttpStatusCode.Created, (3, 1, 2m));
         await Until(() => Shows(w, "桌号 2"), "pushed order", 1500);
         w.Close();
+
+        // A closed board polls no more: its rows are not rebuilt.
+        row = w.GetLogicalDescendants().OfType<Border>().First();
+        await Task.Delay(3500);
+        Assert.Same(row, w.GetLogicalDescendants().OfType<Border>().First());
     }
 
     [AvaloniaFact]

@@ -45,6 +45,8 @@ public class ReservationSyncService : IHostedService
     /// </summary>
     private readonly List<CachedReservation> _cache = new();
     private readonly object _lock = new();
+    /// <summary>Lets one pull at a time write to the local database.</summary>
+    private readonly SemaphoreSlim _upsertGate = new(1, 1);
 
     public ReservationSyncService(IConfiguration cfg, IServiceScopeFactory scopeFactory, ILogger<ReservationSyncService> logger)
     {
@@ -82,8 +84,8 @@ public class ReservationSyncService : IHostedService
             await PushMenuAsync();
             await PullAsync();
         });
-        // The first tick comes 10 seconds after start and may overlap the startup pull, because
-        // nothing makes the two wait for each other.
+        // The first tick comes 10 seconds after start and may overlap the startup pull; their
+        // database upserts then run one after the other.
         _timer = new Timer(async _ => await PullAsync(), null, TimeSpan.FromSeconds(10), TimeSpan.FromSeconds(_interval));
         return Task.CompletedTask;
     }
@@ -235,7 +237,9 @@ public class ReservationSyncService : IHostedService
             lock (_lock) { _cache.Clear(); _cache.AddRange(mapped); }
             // The database upsert runs after the cache swap, so if it throws, the cache still
             // shows the new data and the error is logged by the catch below.
-            await UpsertLocalAsync(list);
+            await _upsertGate.WaitAsync();
+            try { await UpsertLocalAsync(list); }
+            finally { _upsertGate.Release(); }
             _logger.LogDebug("拉取云端预订 {Count} 条", mapped.Count);
         }
         catch (Exception ex)

@@ -98,10 +98,10 @@ namespace RestaurantOrderServer.Controllers
             var table = await _db.Tables.FindAsync(dto.TableId);
             if (table == null) return BadRequest(new { message = "餐台不存在" });
 
-            // 查找桌台已有的未结账订单（压桌追加场景）
+            // 查找桌台已有的未结账、未出餐完成的订单（压桌追加场景）；已完成的订单已释放餐台，新客另开单
             var existingOrder = await _db.Orders
                 .Include(o => o.Items)
-                .Where(o => o.TableId == table.Id && o.Status != OrderStatus.Paid)
+                .Where(o => o.TableId == table.Id && o.Status != OrderStatus.Paid && o.Status != OrderStatus.Completed)
                 .OrderByDescending(o => o.CreatedAt)
                 .FirstOrDefaultAsync();
 
@@ -117,7 +117,7 @@ namespace RestaurantOrderServer.Controllers
                     var dish = await _db.Dishes.FindAsync(item.DishId);
                     if (dish == null) return BadRequest(new { message = $"菜品不存在: {item.DishId}" });
                     await _inventory.ReserveAsync(dish.Id, item.Quantity);
-                    var unitPrice = item.UnitPrice;        // 点单时冻结的价格
+                    var unitPrice = dish.Price;            // 点单时冻结的价格（取菜品当前售价）
                     var subtotal = unitPrice * item.Quantity;
                     var orderItem = new OrderItem
                     {
@@ -151,7 +151,7 @@ namespace RestaurantOrderServer.Controllers
                     var dish = await _db.Dishes.FindAsync(item.DishId);
                     if (dish == null) return BadRequest(new { message = $"菜品不存在: {item.DishId}" });
                     await _inventory.ReserveAsync(dish.Id, item.Quantity);
-                    var unitPrice = item.UnitPrice;        // 点单时冻结的价格
+                    var unitPrice = dish.Price;            // 点单时冻结的价格（取菜品当前售价）
                     var subtotal = unitPrice * item.Quantity;
                     var orderItem = new OrderItem
                     {
@@ -239,7 +239,10 @@ namespace RestaurantOrderServer.Controllers
             if (dto.Status == OrderStatus.Completed || dto.Status == OrderStatus.Paid)
             {
                 var table = await _db.Tables.FindAsync(order.TableId);
-                if (table != null) { table.Status = TableStatus.Free; _db.Tables.Update(table); }
+                // 餐台上还有新客进行中的订单时不释放
+                var inUse = await _db.Orders.AnyAsync(o => o.TableId == order.TableId && o.Id != order.Id
+                    && o.Status != OrderStatus.Completed && o.Status != OrderStatus.Paid);
+                if (table != null && !inUse) { table.Status = TableStatus.Free; _db.Tables.Update(table); }
             }
 
             await _db.SaveChangesAsync();

@@ -237,15 +237,16 @@ namespace RestaurantOrderServer.Controllers
             return Ok(dtoResp);
         }
 
-        /// <summary>更新预订状态，并联动餐台（Confirmed→预约，Arrived→入座，Cancelled/Completed→还原空闲）</summary>
+        /// <summary>更新预订状态，并联动餐台（Confirmed→预约，Arrived→入座，Cancelled/Completed→还原空闲或预约）</summary>
         [HttpPut("{id:int}/status")]
         public async Task<IActionResult> UpdateStatus(int id, [FromBody] UpdateReservationStatusDto dto)
         {
-            var r = await _db.Reservations.Include(x => x.Table).FirstOrDefaultAsync(x => x.Id == id);
+            var r = await _db.Reservations.Include(x => x.Items).Include(x => x.Table).FirstOrDefaultAsync(x => x.Id == id);
             if (r == null) return NotFound(new { message = "预订不存在" });
             if (dto.Status == null) return BadRequest(new { message = "请指定状态" });
 
             var newStatus = (ReservationStatus)dto.Status;
+            var wasSeated = r.Status == ReservationStatus.Arrived;
             r.Status = newStatus;
 
             // 餐台状态联动
@@ -262,8 +263,9 @@ namespace RestaurantOrderServer.Controllers
                         break;
                     case ReservationStatus.Cancelled:
                     case ReservationStatus.Completed:
-                        // 非空闲时还原为空闲
-                        if (table.Status != TableStatus.Free) table.Status = TableStatus.Free;
+                        // 非空闲时还原：未入座的预订不动他人正在使用的餐台；仍有其他已确认预约时保持预约，否则空闲
+                        if (table.Status == TableStatus.Free || (table.Status == TableStatus.Occupied && !wasSeated)) break;
+                        table.Status = await HeldByOtherReservationAsync(r) ? TableStatus.Reserved : TableStatus.Free;
                         break;
                 }
                 _db.Tables.Update(table);
@@ -281,7 +283,7 @@ namespace RestaurantOrderServer.Controllers
             var r = await _db.Reservations.Include(x => x.Table).FirstOrDefaultAsync(x => x.Id == id);
             if (r == null) return NotFound(new { message = "预订不存在" });
 
-            if (r.Table != null && r.Table.Status == TableStatus.Reserved)
+            if (r.Table != null && r.Table.Status == TableStatus.Reserved && !await HeldByOtherReservationAsync(r))
                 r.Table.Status = TableStatus.Free;
 
             _db.Reservations.Remove(r);
@@ -298,6 +300,10 @@ namespace RestaurantOrderServer.Controllers
             if (r == null) return NotFound(new { message = "预订不存在" });
             if (r.Status == ReservationStatus.Pending || r.Status == ReservationStatus.Cancelled)
                 return BadRequest(new { message = "请先确认或标记到店后再转订单" });
+            // 已完成的预订，或已入座且餐台已有未结账订单（已转过单）的预订，不再重复生成订单
+            if (r.Status == ReservationStatus.Completed || (r.Status == ReservationStatus.Arrived
+                && await _db.Orders.AnyAsync(o => o.TableId == r.TableId && o.Status != OrderStatus.Paid)))
+                return BadRequest(new { message = "该预订已转为订单，请勿重复转单" });
 
             var table = r.Table ?? await _db.Tables.FindAsync(r.TableId);
             if (table == null) return BadRequest(new { message = "关联餐台不存在" });
@@ -342,6 +348,9 @@ namespace RestaurantOrderServer.Controllers
         }
 
         // ---------- helpers ----------
+        private Task<bool> HeldByOtherReservationAsync(Reservation r) => _db.Reservations
+            .AnyAsync(x => x.Id != r.Id && x.TableId == r.TableId && x.Status == ReservationStatus.Confirmed);
+
         private static ReservationResponseDto ToResponse(Reservation r, string tableName) => new ReservationResponseDto
         {
             Id = r.Id,

@@ -70,7 +70,10 @@ public class SettingsController : ControllerBase
             if (!System.IO.File.Exists(path))
                 return StatusCode(500, new { error = "未找到 appsettings.json，无法保存" });
 
-            using var doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(path));
+            // 尚无 Printer 节时先补一个空节，由下面统一写入
+            var root = System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(path))!.AsObject();
+            if (!root.ContainsKey("Printer")) root["Printer"] = new System.Text.Json.Nodes.JsonObject();
+            using var doc = System.Text.Json.JsonDocument.Parse(root.ToJsonString());
             // 通过 Writer 选择性重写根节点，保留其它字段
             using var ms = new MemoryStream();
             using (var writer = new System.Text.Json.Utf8JsonWriter(ms, new System.Text.Json.JsonWriterOptions { Indented = true }))

@@ -13,7 +13,7 @@ public class CreateOrderDto
     public List<CreateOrderItemDto> OrderItems { get; set; } = new();
 }
 
-/// <summary>UnitPrice is the price the client showed when the dish was ordered.</summary>
+/// <summary>UnitPrice is the price the client showed; the order line takes the stored dish price.</summary>
 public class CreateOrderItemDto
 {
     public int DishId { get; set; }

@@ -5,7 +5,7 @@ namespace RestaurantOrderServer.Models;
 
 /// <summary>
 /// An order for one table. TableNumber keeps the table's name at the time of ordering; an order
-/// that is not yet paid takes the table's appended dishes.
+/// that is neither completed nor paid takes the table's appended dishes.
 /// </summary>
 public class Order
 {
