@@ -137,15 +137,11 @@ namespace RestaurantOrderClient
                     Width = 80,
                     HorizontalAlignment = HorizontalAlignment.Right
                 };
-                // Copy the id and target status into locals so each button's click handler sends
-                // the values for its own order.
-                var id = o.Id;
-                var nxt = nextStatus;
                 advanceBtn.Click += async (_, _) =>
                 {
                     // 点击后立刻禁用
                     advanceBtn.IsEnabled = false;
-                    await ApiClient.UpdateStatusAsync(id, nxt);
+                    await ApiClient.UpdateStatusAsync(o.Id, nextStatus);
                     await RefreshAsync();
                 };
 

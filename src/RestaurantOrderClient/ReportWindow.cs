@@ -47,7 +47,6 @@ namespace RestaurantOrderClient
 
             // Loads when the window opens; a window itself never raises AttachedToVisualTree.
             Opened += async (_, _) => await RefreshAsync();
-            Closed += (_, _) => { };
         }
 
         /// <summary>拉取最新日报与菜品排行并刷新界面。</summary>
@@ -56,7 +55,7 @@ namespace RestaurantOrderClient
             var report = await ApiClient.GetDailyReportAsync();
             // Marshals back to the UI thread, since the code after the await can resume on another
             // thread.
-            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => BuildReport(report));
+            await Dispatcher.UIThread.InvokeAsync(() => BuildReport(report));
         }
 
         private void BuildReport(DailyReportDto? report)

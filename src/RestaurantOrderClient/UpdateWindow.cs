@@ -29,10 +29,8 @@ internal class UpdateWindow : Window
         var panel = new StackPanel { Margin = new Thickness(20), Spacing = 12 };
         var title = new TextBlock { Text = $"发现新版本 v{remote}（当前 v{current}）", FontSize = 15, FontWeight = FontWeight.Bold };
         var sub = new TextBlock { Text = "是否立即下载并更新？", Foreground = Brushes.Gray, TextWrapping = TextWrapping.Wrap };
-        var status = new TextBlock { Text = "", Foreground = Brushes.Gray, TextWrapping = TextWrapping.Wrap, IsVisible = false };
-        _status = status;
-        var progress = new ProgressBar { Minimum = 0, Maximum = 100, Value = 0, Height = 18, IsVisible = false };
-        _progress = progress;
+        _status = new TextBlock { Text = "", Foreground = Brushes.Gray, TextWrapping = TextWrapping.Wrap, IsVisible = false };
+        _progress = new ProgressBar { Minimum = 0, Maximum = 100, Value = 0, Height = 18, IsVisible = false };
 
         var btnBar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Right };
         _laterBtn = new Button { Content = "稍后", Width = 90, Height = 36 };
@@ -46,8 +44,8 @@ internal class UpdateWindow : Window
 
         panel.Children.Add(title);
         panel.Children.Add(sub);
-        panel.Children.Add(progress);
-        panel.Children.Add(status);
+        panel.Children.Add(_progress);
+        panel.Children.Add(_status);
         panel.Children.Add(btnBar);
         Content = panel;
     }
