@@ -131,8 +131,7 @@ namespace RestaurantOrderServer.Controllers
                     newItems.Add(orderItem);
                 }
                 // 重新计算总金额
-                var activeTotal = order.Items.Sum(i => ((decimal)(i.Quantity - i.ReturnedQty)) * i.UnitPrice);
-                order.TotalAmount = activeTotal;
+                order.TotalAmount = order.Items.Sum(i => (i.Quantity - i.ReturnedQty) * i.UnitPrice);
             }
             else
             {
@@ -232,7 +231,7 @@ namespace RestaurantOrderServer.Controllers
             if (!CanTransition(from, dto.Status!.Value))
                 return BadRequest(new { message = $"不允许的状态流转: {(int)from} -> {(int)dto.Status}", orderStatus = (int)from });
 
-            order.Status = dto.Status!.Value;
+            order.Status = dto.Status.Value;
             if (dto.Status == OrderStatus.Completed || dto.Status == OrderStatus.Paid)
                 order.CompletedAt = DateTime.Now;
 
@@ -246,7 +245,7 @@ namespace RestaurantOrderServer.Controllers
             }
 
             await _db.SaveChangesAsync();
-            _logger.LogWarning("订单状态变更 订单={OrderId} 桌台={Table} -> {ToStatus}", order.Id, order.TableNumber, (int)dto.Status!.Value);
+            _logger.LogWarning("订单状态变更 订单={OrderId} 桌台={Table} -> {ToStatus}", order.Id, order.TableNumber, (int)dto.Status.Value);
 
             await _hub.Clients.All.SendAsync("ReceiveOrderUpdate", new
             {
@@ -333,7 +332,7 @@ namespace RestaurantOrderServer.Controllers
             }
 
             // 重算订单总额：保留份数 × 冻结的单价
-            order.TotalAmount = order.Items.Sum(i => ((decimal)(i.Quantity - i.ReturnedQty)) * i.UnitPrice);
+            order.TotalAmount = order.Items.Sum(i => (i.Quantity - i.ReturnedQty) * i.UnitPrice);
 
             await _db.SaveChangesAsync();
             _logger.LogWarning("退菜 订单={OrderId} 桌台={Table} 冲减金额={Amount} 剩余合计={Total}", id, order.TableNumber, returnedAmount, order.TotalAmount);

@@ -73,7 +73,7 @@ namespace RestaurantOrderServer.Controllers
                 date,
                 time,
                 slotMinutes = SlotMinutes,
-                availableTables = available.Select(t => new { t.Id, Name = t.Name, t.Seats, Status = (int)t.Status }).ToList(),
+                availableTables = available.Select(t => new { t.Id, t.Name, t.Seats, Status = (int)t.Status }).ToList(),
                 availableCount = available.Count
             });
         }
@@ -272,7 +272,7 @@ namespace RestaurantOrderServer.Controllers
             }
 
             await _db.SaveChangesAsync();
-            if (r.Source == "cloud" && r.VpsId.HasValue) _sync.PushStatusAsync(r.VpsId!.Value, (int)r.Status);
+            if (r.Source == "cloud" && r.VpsId.HasValue) _sync.PushStatusAsync(r.VpsId.Value, (int)r.Status);
             return Ok(ToResponse(r, table?.Name ?? ""));
         }
 
@@ -336,7 +336,7 @@ namespace RestaurantOrderServer.Controllers
             _db.Tables.Update(table);
 
             await _db.SaveChangesAsync();
-            if (r.Source == "cloud" && r.VpsId.HasValue) _sync.PushStatusAsync(r.VpsId!.Value, (int)r.Status);
+            if (r.Source == "cloud" && r.VpsId.HasValue) _sync.PushStatusAsync(r.VpsId.Value, (int)r.Status);
             return Ok(new
             {
                 orderId = order.Id,
