@@ -141,7 +141,7 @@ public class ReservationSyncService : IHostedService
                 }
                 return true;
             }
-            _logger.LogWarning("回传预订状态失败 HTTP {(int)resp.StatusCode}", (int)resp.StatusCode);
+            _logger.LogWarning("回传预订状态失败 HTTP {StatusCode}", (int)resp.StatusCode);
         }
         catch (Exception ex)
         {
@@ -167,13 +167,13 @@ public class ReservationSyncService : IHostedService
                 .Select(c => new { id = c.Id, name = c.Name })
                 .ToList());
             var dishes = await Task.Run(() => db.Dishes
-                .Select(dv => new
+                .Select(d => new
                 {
-                    id = dv.Id,
-                    name = dv.Name,
-                    price = dv.Price,
-                    unit = dv.Unit,
-                    categoryId = dv.CategoryId
+                    id = d.Id,
+                    name = d.Name,
+                    price = d.Price,
+                    unit = d.Unit,
+                    categoryId = d.CategoryId
                 })
                 .ToList());
             var payload = new { tables, categories, dishes };
@@ -186,7 +186,7 @@ public class ReservationSyncService : IHostedService
                     payload.tables.Count, payload.categories.Count, payload.dishes.Count);
                 return true;
             }
-            _logger.LogWarning("同步菜单到云端失败 HTTP {(int)resp.StatusCode}", (int)resp.StatusCode);
+            _logger.LogWarning("同步菜单到云端失败 HTTP {StatusCode}", (int)resp.StatusCode);
         }
         catch (Exception ex)
         {
@@ -205,7 +205,7 @@ public class ReservationSyncService : IHostedService
             var resp = await Client.SendAsync(req);
             if (!resp.IsSuccessStatusCode)
             {
-                _logger.LogWarning("拉取云端预订失败 HTTP {(int)resp.StatusCode}", (int)resp.StatusCode);
+                _logger.LogWarning("拉取云端预订失败 HTTP {StatusCode}", (int)resp.StatusCode);
                 return;
             }
             var json = await resp.Content.ReadAsStringAsync();
