@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Interactivity;
 using Microsoft.Win32;
-using RestaurantOrderClient;
 
 namespace RestaurantOrderClient
 {

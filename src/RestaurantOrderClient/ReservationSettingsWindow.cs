@@ -30,7 +30,7 @@ namespace RestaurantOrderClient
             panel.Children.Add(new TextBlock
             {
                 Text = "云端预订（扫码预订）对接设置：填写 VPS 预订域名与门店 KEY，启用后服务端会自动把菜单推到云端、并定时拉取顾客的预订。",
-                TextWrapping = Avalonia.Media.TextWrapping.Wrap
+                TextWrapping = TextWrapping.Wrap
             });
 
             _enabledBox = new CheckBox { Content = "启用云端同步（启用后服务端启动时会连接 VPS）", IsChecked = true };
@@ -63,7 +63,7 @@ namespace RestaurantOrderClient
             btnRow.Children.Add(saveBtn);
             panel.Children.Add(btnRow);
 
-            _statusText = new TextBlock { Foreground = Brushes.Gray, FontSize = 12, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+            _statusText = new TextBlock { Foreground = Brushes.Gray, FontSize = 12, TextWrapping = TextWrapping.Wrap };
             panel.Children.Add(_statusText);
 
             Content = panel;

@@ -359,7 +359,7 @@ namespace RestaurantOrderClient
             // must be registered before GetEncoding("GBK").
             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             var gbk = System.Text.Encoding.GetEncoding("GBK");
-            using var ms = new System.IO.MemoryStream();
+            using var ms = new MemoryStream();
             void W(byte[] b) => ms.Write(b, 0, b.Length);
             void T(string s) { var b = gbk.GetBytes(s); ms.Write(b, 0, b.Length); }
 

@@ -1,4 +1,3 @@
-using Avalonia.Media.Imaging;
 using QRCoder;
 
 namespace RestaurantOrderClient.Services;
